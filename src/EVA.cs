@@ -6,14 +6,11 @@
  */
 using System;
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Configs;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
-using Logger = Jotunn.Logger;
 using Object = UnityEngine.Object;
 using Jotunn.Entities;
 
@@ -55,6 +52,21 @@ namespace EpicValheimsAdditions
 	}
 
 
+
+    [System.Serializable]
+    public class BossToggleConfiguration
+    {
+    }
+
+    [System.Serializable]
+    public class ContentConfiguration
+    {
+    }
+
+    [System.Serializable]
+    public class LocationConfiguration
+    {
+    }
 
     [System.Serializable]
     public class CustomAttack

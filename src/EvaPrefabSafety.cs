@@ -25,7 +25,7 @@ namespace EpicValheimsAdditions
 		/// Looked up through PrefabManager during Apply; names it does not know are skipped without
 		/// a log.
 		/// </summary>
-		private static readonly string[] PrefabsToSanitize =
+		internal static readonly string[] PrefabsToSanitize =
 		{
 			"SvartalfarQueen", "SvartalfarQueen_Ragdoll", "SvartalfrQueenAltar_New",
 			"Vegvisir_SvartalfrQueen", "SvarTentaRoot",
