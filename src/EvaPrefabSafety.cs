@@ -46,6 +46,10 @@ namespace EpicValheimsAdditions
 		/// </summary>
 		private static Material bodyTemplate;
 		private static Material jotunnTemplate;
+		/// <summary>
+		/// Materials made by RebuildMaterial, so that a forced Jotunn remap skips them.
+		/// </summary>
+		private static readonly HashSet<Material> rebuiltMaterials = new HashSet<Material>();
 
 		/// <summary>
 		/// Multiplies Jotunn main-texture tiling, e.g. a scale of (1, 1) becomes (0.92, 0.94).
@@ -370,7 +374,8 @@ namespace EpicValheimsAdditions
 		/// <summary>
 		/// If any one material is missing or broken, every material on the renderer is rebuilt,
 		/// e.g. [ok, broken] yields two new materials. Jotunn skinned renderers, or those with
-		/// "body", "skin" or "mesh" in the object name, are always rebuilt.
+		/// "body", "skin" or "mesh" in the object name, are rebuilt unless RebuildMaterial made all
+		/// their materials.
 		/// </summary>
 		private static bool RemapRendererMaterials(GameObject root, Renderer renderer)
 		{
@@ -396,7 +401,8 @@ namespace EpicValheimsAdditions
 				}
 			}
 
-			bool forceJotunnRemap = IsJotunnObject(root) && ShouldForceJotunnMaterialRemap(renderer);
+			bool forceJotunnRemap = IsJotunnObject(root) && ShouldForceJotunnMaterialRemap(renderer) &&
+			                        !Array.TrueForAll(materials, rebuiltMaterials.Contains);
 			if (!changed && !forceJotunnRemap)
 			{
 				return false;
@@ -443,6 +449,7 @@ namespace EpicValheimsAdditions
 			bool flattenLighting)
 		{
 			Material dest = template != null ? new Material(template) : new Material(shader);
+			rebuiltMaterials.Add(dest);
 			if (source == null)
 			{
 				return dest;

@@ -82,6 +82,7 @@ namespace Tests
 			Assert.Equal(0.94f, body.GetTextureScale("_MainTex").y, 3);
 			Assert.Equal("Yagluth_EmissionMap", body.GetTexture("_EmissionMap").name);
 			Assert.Null(body.GetTexture("_BumpMap"));
+			Assert.Same(body, Object.Instantiate(Host.Prefab("Jotunn")).GetComponentsInChildren<SkinnedMeshRenderer>(true).Single().sharedMaterial);
 
 			var tiny = new Material(body);
 			tiny.SetTextureScale("_MainTex", new Vector2(0.1f, 0.1f));
