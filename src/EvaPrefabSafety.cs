@@ -647,8 +647,7 @@ namespace EpicValheimsAdditions
 				return;
 			}
 
-			OfferingBowl[] bowls = altar.GetComponentsInChildren<OfferingBowl>(true);
-			foreach (OfferingBowl bowl in bowls)
+			foreach (OfferingBowl bowl in altar.GetComponentsInChildren<OfferingBowl>(true))
 			{
 				bowl.m_bossPrefab = boss;
 				bowl.m_spawnPointClearingRadius = 0f;
